@@ -809,7 +809,7 @@ namespace Ixtelin.Emily.UI
                 return;
 			}
 
-			Singleton<ModuleManager>.Instance.LoadedModules.ForEach(x => x.ModuleBase.DeviceAdded(pe.Device.Vid, pe.Device.Pid, (int)pe.Device.Handle));
+			Singleton<PluginManager>.Instance.LoadedPlugins.ForEach(x => x.PluginBase.DeviceAdded(pe.Device.Vid, pe.Device.Pid, (int)pe.Device.Handle));
             // While the counter is nonzero, OpenEmilyUI does not call ShowUI and sets _autoLaunch
             // instead. The next checkAutoLaunch then opens the UI.
             _deviceBusy++;
@@ -900,7 +900,7 @@ namespace Ixtelin.Emily.UI
 
             _logger.Debug("DeviceRemoved, VID={0}, PID={1}", pe.Device.Vid, pe.Device.Pid);
             // Modules hear about the removal before the configurator and the menu are cleaned up.
-            Singleton<ModuleManager>.Instance.LoadedModules.ForEach(x => x.ModuleBase.DeviceRemoved(pe.Device.Vid, pe.Device.Pid, (int)pe.Device.Handle));
+            Singleton<PluginManager>.Instance.LoadedPlugins.ForEach(x => x.PluginBase.DeviceRemoved(pe.Device.Vid, pe.Device.Pid, (int)pe.Device.Handle));
 
             // remove from DeviceManager first
 			removeDevice("Unplug ", pe.Device.Vid, pe.Device.Pid);
@@ -970,7 +970,7 @@ namespace Ixtelin.Emily.UI
                 _logger.Debug("shutdownEmily::stop network status events");
                 MainStorage.Instance.UnRegisterForNetworkStatus(_msgForm.Handle);
                 _logger.Debug("shutdownEmily::stop all Modules");
-                Singleton<ModuleManager>.Instance.ShutdownAll();
+                Singleton<PluginManager>.Instance.ShutdownAll();
                 // stop plugins, CommonConfigLoader
                 if (CommonConfigLoader.IsLoaded())
 				{
@@ -1315,8 +1315,8 @@ namespace Ixtelin.Emily.UI
 			// get device manager up after configurator has loaded all the files
 			StartDeviceManager();
 
-            Singleton<ModuleManager>.Instance.InitInstalledModuleList();
-            Singleton<ModuleManager>.Instance.LoadAllModules();
+            Singleton<PluginManager>.Instance.InitInstalledPluginList();
+            Singleton<PluginManager>.Instance.LoadAllPlugins();
 
             checkAutoLaunch();
 

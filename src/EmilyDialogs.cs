@@ -7,6 +7,15 @@ using Ixtelin.Storage;
 
 namespace Ixtelin.Emily.UI
 {
+    [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+    public delegate void EmilyDialogDelegate();
+
+    [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+    public delegate void EmilyLoginDelegate(string username, string password, bool saveUsername, bool savePassword);
+
+    [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+    public delegate void EmilyRegisterDelegate(string email, string password, string nickname);
+
     /// <summary>
     /// Display all Ixtelin Synapse Dialogs.  We use p/invoke to call to RzEmilySettings.dll to display them.  We do not
     /// use WPF directly because our main application isn't a wpf app, nor can we successfully wrap synchronous WPF

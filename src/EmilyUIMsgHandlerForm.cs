@@ -23,6 +23,18 @@ namespace Ixtelin.Emily.UI
         private const int WM_USER_LAUNCH_UPDATER = 1044;
         private const int WM_USER_DEVICE_CHANGE = 1045;
 
+        public const int EMILY_ACTIVATE = WM_USER_SHOWEMILYUI;
+        public const int EMILY_SHUTDOWN = WM_USER_SHUTDOWN_EMILY;
+        /// <summary>
+        /// With wParam 0: a check asked for by hand rather than by a configurator.
+        /// </summary>
+        public const int EMILY_CHECKUPDATE = WM_USER_LAUNCH_UPDATER;
+        public const int EMILY_DEVICECHANGE = WM_USER_DEVICE_CHANGE;
+        /// <summary>
+        /// With wParam 0, which is NetworkStatus offline.
+        /// </summary>
+        public const int EMILY_OFFLINE = WM_USER_NETWORK_STATUS;
+
         private static readonly ILogger _logger = new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private App _thisApp;
 

@@ -19,6 +19,13 @@ namespace Ixtelin.Emily.UI {
         }
     }
 
+    /// <summary>
+    /// The display text of a validated field, set in XAML.
+    /// </summary>
+    public class FieldValidationParameter {
+        public string Text { get; set; }
+    }
+
     public class PasswordValidationRule : ValidationRule {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo) {
             var password = (string) value;

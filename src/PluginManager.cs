@@ -93,7 +93,7 @@ namespace Ixtelin.Emily.UI {
             // later add-ins claiming the same device are never considered.
             foreach (PluginInfo p in _installedPluginInfo)
             {
-                foreach (PluginDevice d in p.Devices)
+                foreach (PluginDevice d in p.PluginDevices)
                 {
                     if (d.PID == device.Pid && d.VID == device.Vid)
                     {
@@ -103,6 +103,17 @@ namespace Ixtelin.Emily.UI {
             }
 
             return null;
+        }
+
+        /// <summary>
+        ///     Loads every installed plugin.
+        /// </summary>
+        public void LoadAllPlugins()
+        {
+            foreach (PluginInfo p in _installedPluginInfo)
+            {
+                LoadPlugin(p);
+            }
         }
 
         /// <summary>

@@ -56,6 +56,19 @@ namespace Ixtelin.Emily
         private OnDeviceChangedDelegate _callback = null;
 
         /// <summary>
+        /// Creates the detection manager and subscribes the callback to its device events
+        /// </summary>
+        /// <param name="del">Device change callback</param>
+        public void Init(OnDeviceChangedDelegate del)
+        {
+            _detMgr = new RzDetectMgr();
+            _detMgr.OnDetectEventManaged += _detMgr_OnDetectEventManaged;
+            _callback += del;
+
+            _logger.Debug("{0}: Device Manager client subscribed", MethodBase.GetCurrentMethod().Name);
+        }
+
+        /// <summary>
         /// Unsubscribe device manager callback event
         /// </summary>
         /// <param name="del">Device change callback</param>

@@ -12,8 +12,6 @@ namespace Ixtelin.RzTrayMgr
 {
     public enum PopupActivationMode
     {
-        LeftClick,
-        RightClick,
         LeftOrRightClick
     }
 
@@ -81,19 +79,8 @@ namespace Ixtelin.RzTrayMgr
 
         private void notifyIcon_MouseUp(object sender, MouseEventArgs e)
         {
-            bool open;
-            switch (MenuActivation)
-            {
-                case PopupActivationMode.LeftClick:
-                    open = e.Button == MouseButtons.Left;
-                    break;
-                case PopupActivationMode.RightClick:
-                    open = e.Button == MouseButtons.Right;
-                    break;
-                default:
-                    open = e.Button == MouseButtons.Left || e.Button == MouseButtons.Right;
-                    break;
-            }
+            // LeftOrRightClick, the only activation mode, opens the menu on either button.
+            bool open = e.Button == MouseButtons.Left || e.Button == MouseButtons.Right;
             if (open && null != ContextMenu)
             {
                 ContextMenu.Placement = PlacementMode.MousePoint;

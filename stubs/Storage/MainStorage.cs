@@ -140,6 +140,8 @@ namespace Ixtelin.Storage
                 File.Delete(file);
             }
 
+            // A sign-in replaces the account that is signed in: that one is signed out first.
+            Logout();
             SignIn(userName);
             return true;
         }

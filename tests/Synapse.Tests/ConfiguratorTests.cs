@@ -69,6 +69,19 @@ namespace Synapse.Tests
         }
 
         [Fact]
+        public void DeviceIsInstalledOnlyWhenPidAndVidMatchAnInstalledDescription()
+        {
+            Install();
+            Assert.False(CommonConfigLoader.Instance.IsInstalled(new Ixtelin.Emily.Device { Vid = 5426, Pid = 67 }));
+
+            CommonConfigLoader.Instance.StartConfig();
+            Assert.True(CommonConfigLoader.Instance.IsInstalled(new Ixtelin.Emily.Device { Vid = 5426, Pid = 67 }));
+            Assert.False(CommonConfigLoader.Instance.IsInstalled(new Ixtelin.Emily.Device { Vid = 5426, Pid = 515 }));
+            Assert.False(CommonConfigLoader.Instance.IsInstalled(new Ixtelin.Emily.Device { Vid = 1234, Pid = 67 }));
+            Assert.Equal("Devices/Mouse", CommonConfigLoader.Instance.HomeDirectory(new Ixtelin.Emily.Device { Vid = 5426, Pid = 67 }));
+        }
+
+        [Fact]
         public void DeviceRemovedReachesTheConfiguratorOnlyForAnInstalledDevice()
         {
             Install();

@@ -43,7 +43,6 @@ namespace Ixtelin.UpdateClient
         private const string VersionFileName = "version.txt";
 
         private string _serverFolder;
-        private RzUpdateList _registeredUpdates;
 
         private RzUpdate()
         {
@@ -105,13 +104,14 @@ namespace Ixtelin.UpdateClient
                 }
             }
             LastServerCheckTime = DateTime.Now;
-            _registeredUpdates = updates;
+            // Registered for the updater program, which would install them.
+            File.WriteAllLines(RegisteredPath(), updates.ConvertAll(package => package.Name + " " + package.Version));
             return updates;
         }
 
         public void UnregisterAllUpdates()
         {
-            _registeredUpdates = null;
+            File.Delete(RegisteredPath());
         }
 
         /// <summary>
@@ -176,6 +176,11 @@ namespace Ixtelin.UpdateClient
             }
             Version version;
             return Version.TryParse(File.ReadAllText(path).Trim(), out version) ? version : null;
+        }
+
+        private static string RegisteredPath()
+        {
+            return Path.Combine(MainStorage.Instance.ProjectSubFolder("ProductUpdates"), "Registered.txt");
         }
 
         private static string StagingFolder()

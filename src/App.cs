@@ -231,6 +231,8 @@ namespace Ixtelin.Emily.UI
                 SysTrayIcon.ContextMenu = new ContextMenu();
                 InstallOpenEmilyUIMenu();
                 SysTrayIcon.ContextMenu.Items.Add(new Separator());
+                this.addMenuItem(new RoutedEventHandler(SettingsMenu_Click), global::Ixtelin.Emily.UI.Resources.Cultures.Resources.IxtelinSynapseSettings);
+                this.addMenuItem(new RoutedEventHandler(UpdatesMenu_Click), global::Ixtelin.Emily.UI.Resources.Cultures.Resources.CheckForUpdates);
                 _menuCloseSynapse = this.addMenuItem(new RoutedEventHandler(ExitMenu_Click), global::Ixtelin.Emily.UI.Resources.Cultures.Resources.CloseIxtelinSynapse);
 
 				updateChecker = new UpdateChecker();

@@ -22,6 +22,11 @@ namespace Ixtelin.Emily.UI.Resources.Cultures
         }
 
 
+        internal static string CheckForUpdates
+        {
+            get { return ResourceManager.GetString("CheckForUpdates"); }
+        }
+
         internal static string CloseIxtelinSynapse
         {
             get { return ResourceManager.GetString("CloseIxtelinSynapse"); }
@@ -30,6 +35,11 @@ namespace Ixtelin.Emily.UI.Resources.Cultures
         internal static string EmilyProductName
         {
             get { return ResourceManager.GetString("EmilyProductName"); }
+        }
+
+        internal static string IxtelinSynapseSettings
+        {
+            get { return ResourceManager.GetString("IxtelinSynapseSettings"); }
         }
 
         internal static string LoggedIn

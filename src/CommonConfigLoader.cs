@@ -89,8 +89,7 @@ namespace Ixtelin.Emily.UI
 
         /// <summary>
         /// Loading and initializing happen only once; a second call just reports success. If
-        /// LoadDLL fails partway, _pluginInfo may already be set from LoadConfigInfo, so later
-        /// calls also report "loaded already" and skip the load.
+        /// LoadDLL fails partway, _pluginInfo is cleared again, so a later call retries the load.
         /// </summary>
         public bool StartConfig()
         {
@@ -161,12 +160,14 @@ namespace Ixtelin.Emily.UI
             if (!CommonConfigNativeOps.LoadNativeLibrary(_pluginInfo.DLLLoadPath))
             {
                 _logger.Debug("Failed to load the common configurator - {0}.", _pluginInfo.DLLLoadPath);
+                _pluginInfo = null;
                 return false;
             }
 
             if (!CommonConfigNativeOps.LoadNativeIface())
             {
                 _logger.Debug("Common Configurator {0} doesnt implement Synapse interface", _pluginInfo.DLLLoadPath);
+                UnloadDLL();
                 return false;
             }
 

@@ -144,7 +144,7 @@ namespace Ixtelin.Emily.UI
                     {
                         _logger.Debug(string.Format("Common configurator {0} version mismatch, missing {1} interface", _commonDllPath, kvp.Value.FuncName));
                         // Returns on the first missing required export. Pointers resolved earlier
-                        // in this pass remain stored, while the library stays loaded.
+                        // in this pass stay stored until the caller frees the library.
                         return false;
                     }
                 }
@@ -217,9 +217,8 @@ namespace Ixtelin.Emily.UI
                 if (aDLLPtr == IntPtr.Zero)
                 {
                     // Marshal.GetLastWin32Error is the documented way to read this value after a
-                    // SetLastError import; calling GetLastError directly can see a value
-                    // overwritten by the runtime.
-                    uint err = GetLastError();
+                    // SetLastError import; the runtime may overwrite what GetLastError returns.
+                    uint err = (uint)Marshal.GetLastWin32Error();
                     _logger.Debug("lodDLL failed, path={0}, error={1}", dllName, err);
 
                     ret = false;

@@ -7,6 +7,7 @@
  * Build: cc -Wall -shared -fPIC -o libkernel32.so kernel32.c -ldl
  */
 #include <dlfcn.h>
+#include <errno.h>
 #include <stddef.h>
 
 #define EXPORT __attribute__((visibility("default")))
@@ -14,7 +15,8 @@
 #define ERROR_PROC_NOT_FOUND 127
 #define ERROR_INVALID_HANDLE 6
 
-/* Per thread, like the Windows last-error value. */
+/* Per thread, like the Windows last-error value.  Mono reads errno after a
+ * SetLastError import for Marshal.GetLastWin32Error, so LoadLibrary sets both. */
 static __thread unsigned int last_error;
 
 EXPORT void *LoadLibrary(const char *path)
@@ -22,7 +24,7 @@ EXPORT void *LoadLibrary(const char *path)
     void *module = path ? dlopen(path, RTLD_NOW) : NULL;
 
     if (!module)
-        last_error = ERROR_MOD_NOT_FOUND;
+        last_error = errno = ERROR_MOD_NOT_FOUND;
     return module;
 }
 

@@ -129,10 +129,15 @@ namespace Synapse.Tests
         }
 
         [Fact]
-        public void LibraryWithoutTheConfiguratorExportsIsRefused()
+        public void MissingLibraryOrOneWithoutTheConfiguratorExportsIsRefusedEachTime()
         {
-            Install("libkernel32.so");
+            File.Copy(TestFolder.BesideTests("DeviceInfo.xml"), Path.Combine(_folder, "DeviceInfo.xml"));
+            Assert.False(CommonConfigLoader.Instance.StartConfig());
+            Assert.False(CommonConfigLoader.IsLoaded());
 
+            Install("libkernel32.so");
+            Assert.False(CommonConfigLoader.Instance.StartConfig());
+            Assert.False(CommonConfigLoader.IsLoaded());
             Assert.False(CommonConfigLoader.Instance.StartConfig());
         }
 

@@ -11,6 +11,7 @@ using System.Drawing;
 using System.Security.Principal;
 using System.Timers;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Globalization;
 
 using Ixtelin.Emily.Common;
@@ -516,6 +517,9 @@ namespace Ixtelin.Emily.UI
 			// restart the timer
 			updateCheckerStart();
 		}
+		// The timer fires on a pool thread while the UI thread starts and cancels it, so these two
+		// are serialized.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void updateCheckerCancel()
 		{
 			if (updateCheckerTimer != null)
@@ -529,6 +533,7 @@ namespace Ixtelin.Emily.UI
 		{
 			updateCheckerStart(global::Ixtelin.Emily.UI.Properties.Settings.Default.UpdateCheckTimer);
 		}
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void updateCheckerStart(int nextUpdate)
 		{
 			// At most one timer exists. A new start always replaces the old one.

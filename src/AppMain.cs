@@ -119,6 +119,7 @@ namespace Ixtelin.Emily.UI
                     _logger.Debug("{0}: Created AppDomain {1}", methodName, _activeAppDomain.FriendlyName);
                     _synapseApp.Run(fullApp);
                     _exitByConsoleSwitch = _synapseApp.exitByConsoleSwitch;
+                    AppDomain.Unload(_activeAppDomain);
                     _logger.Debug("{0}: Leave - Current AppDomain {1}", methodName, AppDomain.CurrentDomain.FriendlyName);
                 }
             }

@@ -44,11 +44,13 @@ namespace Ixtelin.Emily.UI {
             // PasswordChanged handler below.
             var pw = d as PasswordBox;
 
-            if ( pw != null ) {
-                // Unhooking first and re-adding at the end keeps exactly one handler per box,
-                // however many times the bound value changes.
-                pw.PasswordChanged -= PasswordChanged;
+            if ( pw == null ) {
+                return;
             }
+
+            // Unhooking first and re-adding at the end keeps exactly one handler per box,
+            // however many times the bound value changes.
+            pw.PasswordChanged -= PasswordChanged;
 
             // if there is a new value, update it.
             if ( e.NewValue != null ) {

@@ -39,10 +39,11 @@ namespace Ixtelin.Emily.UI
             }
             catch (Exception ex)
             {
-                // An exception thrown before the logger is configured is swallowed and never
-                // recorded.
+                // An exception thrown before the logger is configured is not recorded; either way
+                // the process ends with -1, as catchAll does.
                 if(_logger != null)
                     _logger.Debug(ex, "SynapseMain::Failed");
+                Environment.ExitCode = -1;
             }
         }
 
@@ -169,9 +170,9 @@ namespace Ixtelin.Emily.UI
                     break;
 
                 case Microsoft.Win32.SessionSwitchReason.ConsoleConnect:
-                    // Also fires during the main run, where it relaunches the app while the
-                    // current instance is still open.
-                    restart();
+                    // Also fires during the main run; only a disconnected instance relaunches.
+                    if (keepRunning)
+                        restart();
                     break;
             }
         }
@@ -180,9 +181,8 @@ namespace Ixtelin.Emily.UI
         {
             ProcessStartInfo procInfo = new ProcessStartInfo();
             string newProc = System.IO.Path.Combine(launchFolder, launchFilename);
-            // Joining with spaces drops any quoting, so an argument containing a space reaches the
-            // new process as several arguments.
-            string argv = string.Join(" ", launchArguments);
+            // An argument containing a space is quoted, so it reaches the new process whole.
+            string argv = string.Join(" ", launchArguments.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
 
             _logger.Debug("{0}::launch [{1}] | [{2}]", appSignature, newProc, argv);
 

@@ -282,9 +282,7 @@ namespace Ixtelin.Emily.UI
 		}
         private MenuItem addMenuItem(RoutedEventHandler handler, string header)
         {
-            MenuItem menuItem = null;
-
-            menuItem = new MenuItem();
+            MenuItem menuItem = new MenuItem();
             menuItem.Header = header;
             menuItem.Click += handler;
             SysTrayIcon.ContextMenu.Items.Add(menuItem);
@@ -414,9 +412,7 @@ namespace Ixtelin.Emily.UI
         }
         private IxtelinPlugin AddDeviceMenu(PluginDevice pd)
         {
-            IxtelinPlugin p;
-
-            p = null;
+            IxtelinPlugin p = null;
             if (null != pd)
             {
                 // One top-level menu per PID. A repeat plug event for the same PID is skipped.
@@ -694,8 +690,7 @@ namespace Ixtelin.Emily.UI
 		}
 
 		private Ixtelin.Storage.DataSyncAction resolveDataConflict(Ixtelin.Storage.DataSyncer syncRequest) {
-			Ixtelin.Storage.DataSyncAction ret = Ixtelin.Emily.Settings.Dialogs.ConfirmSync(syncRequest);
-			return ret;
+			return Ixtelin.Emily.Settings.Dialogs.ConfirmSync(syncRequest);
 		}
 
         #endregion
@@ -837,8 +832,7 @@ namespace Ixtelin.Emily.UI
             PluginDevice pd= CommonConfigLoader.Instance.FindDevice(pid);
             if (null != pd)
             {
-                string in1 = pd.MenuName;
-				string st = string.Format(global::Ixtelin.Emily.UI.Resources.Cultures.Resources.NewDevice, in1);
+				string st = string.Format(global::Ixtelin.Emily.UI.Resources.Cultures.Resources.NewDevice, pd.MenuName);
 				SysTrayIcon.ShowBalloonTip(_productName, st, BalloonIcon.Info);
             }
         }

@@ -146,11 +146,11 @@ namespace Ixtelin.Emily.UI
             {
                 if ((_pluginInfo == null) || (null == _pluginInfo.DLLLoadPath))
                 {
-                    _logger.Debug(string.Format("Failed to load common configurator info."));
+                    _logger.Debug("Failed to load common configurator info.");
                 }
                 else
                 {
-                    _logger.Debug(string.Format("Failed to load {0} info - bad folder structure, reinstall configurator.", _pluginInfo.DLLLoadPath));
+                    _logger.Debug("Failed to load {0} info - bad folder structure, reinstall configurator.", _pluginInfo.DLLLoadPath);
                 }
                 return false;
             }
@@ -214,7 +214,7 @@ namespace Ixtelin.Emily.UI
 
             foreach (PluginDevice pd in _pluginInfo.PluginDevices)
             {
-                (pd.HomeFolder) = Path.Combine(PluginInfo.PluginInfoSpec.FolderName, pd.HomeDirectory);
+                pd.HomeFolder = Path.Combine(PluginInfo.PluginInfoSpec.FolderName, pd.HomeDirectory);
                 _logger.Debug("Device::PID={0}, Home={1}, installed={2}", pd.PID, pd.HomeDirectory, pd.IsInstalled);
             }
 
@@ -311,7 +311,7 @@ namespace Ixtelin.Emily.UI
             string tempList = CommonConfigNativeOps.NativeGetDeviceProfiles(pid);
             if (string.IsNullOrEmpty(tempList))
             {
-                _logger.Debug(string.Format("No profiles for device PID {0} reported", pid));
+                _logger.Debug("No profiles for device PID {0} reported", pid);
                 return null;
             }
 

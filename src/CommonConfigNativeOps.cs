@@ -142,7 +142,7 @@ namespace Ixtelin.Emily.UI
                 {
                     if (kvp.Value.Required)
                     {
-                        _logger.Debug(string.Format("Common configurator {0} version mismatch, missing {1} interface", _commonDllPath, kvp.Value.FuncName));
+                        _logger.Debug("Common configurator {0} version mismatch, missing {1} interface", _commonDllPath, kvp.Value.FuncName);
                         // Returns on the first missing required export. Pointers resolved earlier
                         // in this pass stay stored until the caller frees the library.
                         return false;
@@ -181,10 +181,9 @@ namespace Ixtelin.Emily.UI
                 {
                     // GetProcAddress precisely matches method names which for us is the same as the symbols, MAY BE NAME-MANGLED!
                     Encoding encoding = Encoding.GetEncoding(1252);
-                    string strToEncode = functionName;
 
                     // convert from unicode to ANSI
-                    byte[] functionNameAnsi = encoding.GetBytes(strToEncode);
+                    byte[] functionNameAnsi = encoding.GetBytes(functionName);
 
                     // Calls Interop.GetProcAddress, not the private declaration in this class.
                     ret = Interop.GetProcAddress(nativeLibPtr, encoding.GetString(functionNameAnsi));

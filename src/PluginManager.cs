@@ -154,8 +154,7 @@ namespace Ixtelin.Emily.UI {
                 // GetTypes is used.
                 Type type = types.FirstOrDefault((Type Type) => Type.BaseType == typeof(PluginBase));
                 if (type == null) {
-                    string warningMsg = string.Format("Plugin {0} does not have any classes derived from PluginBase.", pi.DLLLoadPath);
-                    _logger.Debug(warningMsg);
+                    _logger.Debug("Plugin {0} does not have any classes derived from PluginBase.", pi.DLLLoadPath);
                     return null;
                 }
 
@@ -168,8 +167,7 @@ namespace Ixtelin.Emily.UI {
             catch (Exception e) {
                 // Every load failure, including a missing file or a constructor exception, is
                 // logged at Debug level and reported as null instead of thrown.
-                string errorMsg = string.Format("Plugin {0} load error - {1} ", pi.ConfiguratorName, e.Message);
-                _logger.Debug(errorMsg);
+                _logger.Debug("Plugin {0} load error - {1} ", pi.ConfiguratorName, e.Message);
                 return null;
             }
 

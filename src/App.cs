@@ -357,11 +357,11 @@ namespace Ixtelin.Emily.UI
                 }
 
                 // add the bottom device just as we do for enumerated local plug-ins
-                Device device2 = new Device();
-                device2.Vid = IXTELIN_VID;
-                device2.Pid = IXTELIN_PID_LAST;
-                device2.Handle = 12345678;
-				OnDeviceChange(device2, true, 1);
+                Device endOfDevices = new Device();
+                endOfDevices.Vid = IXTELIN_VID;
+                endOfDevices.Pid = IXTELIN_PID_LAST;
+                endOfDevices.Handle = 12345678;
+				OnDeviceChange(endOfDevices, true, 1);
             }
         }
 
@@ -421,14 +421,14 @@ namespace Ixtelin.Emily.UI
                     // create the menu
                     _logger.Debug("Add Menu::PID={0}, Name={1}", pd.PID, pd.MenuName);
                     p = new IxtelinPlugin(pd.VID, pd.PID);
-                    MenuItem mi1 = new MenuItem { Header = pd.MenuName, Tag = p };
-                    mi1.SubmenuOpened += pluginMenu_SubmenuOpened;
+                    MenuItem deviceMenu = new MenuItem { Header = pd.MenuName, Tag = p };
+                    deviceMenu.SubmenuOpened += pluginMenu_SubmenuOpened;
 					// add place holder
-					MenuItem mi2 = new MenuItem();
+					MenuItem placeholder = new MenuItem();
 					// A placeholder child makes WPF treat the item as a submenu, so SubmenuOpened
 					// fires. The handler replaces it.
-					mi1.Items.Add(mi2);
-					SysTrayIcon.ContextMenu.Items.Insert(0, mi1);
+					deviceMenu.Items.Add(placeholder);
+					SysTrayIcon.ContextMenu.Items.Insert(0, deviceMenu);
 				}
 				else {
 					_logger.Debug("Skip Menu for {0}", pd.PID);

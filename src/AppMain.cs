@@ -92,7 +92,7 @@ namespace Ixtelin.Emily.UI
                       MethodBase.GetCurrentMethod().Name);
             // Stays false when creation or Run throws, so a failed launch ends the loop in Main
             // rather than retrying.
-            bool _exitByConsoleSwitch = false;
+            bool exitByConsoleSwitch = false;
             try
             {
                 string newDomain = null;
@@ -118,7 +118,7 @@ namespace Ixtelin.Emily.UI
                     _synapseApp = (SynapseApp)_activeAppDomain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, "Ixtelin.Emily.UI.SynapseApp");
                     _logger.Debug("{0}: Created AppDomain {1}", methodName, _activeAppDomain.FriendlyName);
                     _synapseApp.Run(fullApp);
-                    _exitByConsoleSwitch = _synapseApp.exitByConsoleSwitch;
+                    exitByConsoleSwitch = _synapseApp.exitByConsoleSwitch;
                     AppDomain.Unload(_activeAppDomain);
                     _logger.Debug("{0}: Leave - Current AppDomain {1}", methodName, AppDomain.CurrentDomain.FriendlyName);
                 }
@@ -127,7 +127,7 @@ namespace Ixtelin.Emily.UI
             {
                 _logger.Debug("Exception at {0}: {1} {2}", methodName, e, e.StackTrace);
             }
-            return _exitByConsoleSwitch;
+            return exitByConsoleSwitch;
         }
         public void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
         {

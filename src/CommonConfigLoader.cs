@@ -308,15 +308,15 @@ namespace Ixtelin.Emily.UI
         /// </summary>
         public List<MenuItem> GetDeviceProfiles(uint pid)
         {
-            string tempList = CommonConfigNativeOps.NativeGetDeviceProfiles(pid);
-            if (string.IsNullOrEmpty(tempList))
+            string profileNames = CommonConfigNativeOps.NativeGetDeviceProfiles(pid);
+            if (string.IsNullOrEmpty(profileNames))
             {
                 _logger.Debug("No profiles for device PID {0} reported", pid);
                 return null;
             }
 
             // this means newline is part of the delimiter
-            string[] names = tempList.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] names = profileNames.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
 
             List<MenuItem> retList = new List<MenuItem>();

@@ -152,7 +152,7 @@ namespace Ixtelin.Emily.UI {
                 // Only a direct subclass matches; a class deriving from PluginBase through an
                 // intermediate type is not found. With several matches, the first one returned by
                 // GetTypes is used.
-                Type type = types.FirstOrDefault((Type Type) => Type.BaseType == typeof(PluginBase));
+                Type type = types.FirstOrDefault((Type candidate) => candidate.BaseType == typeof(PluginBase));
                 if (type == null) {
                     _logger.Debug("Plugin {0} does not have any classes derived from PluginBase.", pi.DLLLoadPath);
                     return null;

@@ -7,7 +7,7 @@ using Xunit;
 namespace Synapse.Tests
 {
     /// <summary>
-    /// The configurator job through CommonConfigLoader, against the configurator stand-in
+    /// The configurator through CommonConfigLoader, against the configurator stand-in
     /// (stubs/native), which writes what reached it to ConfiguratorState.txt beside itself.
     /// </summary>
     public class ConfiguratorTests : IDisposable
